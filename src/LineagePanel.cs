@@ -83,8 +83,9 @@ public class LineagePanel : MonoBehaviour
         {
             req.timeout = 8;
             yield return req.SendWebRequest();
-            // When no response arrives, the shown code is 0.
-            if (req.result != UnityWebRequest.Result.Success) _error = $"нет связи: {req.responseCode}";
+            // When no response arrives, the shown code is 0. A refusal still carries the server's
+            // error in its body, so it is read below.
+            if (req.result != UnityWebRequest.Result.Success && req.result != UnityWebRequest.Result.ProtocolError) _error = $"нет связи: {req.responseCode}";
             else
             {
                 var j = JsonValue.TryParse(req.downloadHandler.text);
