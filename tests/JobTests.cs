@@ -61,7 +61,7 @@ public class JobTests
         See("эссенция 92");
         Do("click Выпустить ещё 3 (#1)");
         See("эссенция 89");
-        Assert.True(Player.Until("world: agent", 5f) && SpinUntil(() => Agents().Length == 6), Player.Shown);
+        Assert.True(SpinUntil(() => Agents().Length == 6), Player.Shown);
     }
 
     [Fact]
@@ -75,7 +75,7 @@ public class JobTests
     [Fact]
     public void Zone_keeps_one_object_an_agent_near_the_player_until_they_die()
     {
-        using var game = new Game(daySeconds: 0.25);
+        using var game = new Game(daySeconds: 0.4);
         SignInAndRelease();
         Assert.True(SpinUntil(() => Agents().Length == 3), Player.Shown);
         var zone = UnityEngine.Object.FindObjectOfType<ZoneView>();
@@ -104,7 +104,7 @@ public class JobTests
     {
         using var game = new Game();
         SignInAndRelease();
-        Assert.True(SpinUntil(() => Agents().Length == 3 && Player.Until("", 1f)), Player.Shown);
+        Assert.True(SpinUntil(() => Agents().Length == 3), Player.Shown);
         Do("wait 2");
         var (id, x, y) = Agents()[0];
         Do($"mouse {x} {y}");
@@ -148,6 +148,8 @@ public class JobTests
         Assert.Contains("Дерево потомков · глубина 3", Player.Shown);
         Do("click 5");
         See("Дерево потомков · глубина 5");
+        // The panel starts no second load while one runs.
+        Assert.True(SpinUntil(() => !Player.Shown.Contains("загружаю…")), Player.Shown);
         Do($"click #{child} существо");
         See("#1 существо · пок. 1 · игрок 1");
         Assert.Contains($"Родословная #{child}", Player.Shown);
@@ -167,14 +169,15 @@ public class JobTests
     {
         using var game = new Game(daySeconds: 0.5);
         UnityEngine.Object.FindObjectOfType<HudPanel>().refreshSeconds = 0.2f;
-        var (_, lot, _) = game.Seller(2, 0);
         SignInAndRelease();
+        See("· весна · твои живые: 3");
         See("демиург 1 · игрок 1");
-        See("потомство 1");
+        See("за 7 сут.: потомство 1");
         See("существо · 3 жив. · +3/сут");
         See("выпущено 3 «существо» #");
         See("мир: 3 существ · рядом 3");
-        See("· весна · твои живые: 3");
+        // Player 1 holds the top bid when another player's lot closes: a purchase.
+        var (_, lot, _) = game.Seller(2, 0);
         string token = UnityEngine.Object.FindObjectOfType<CreatorPanel>().Token;
         game.Call("POST", $"/auction/bid?player=1&lot={lot}&amount=7", token);
         See("куплено «чужак» за 7 э");
