@@ -19,7 +19,7 @@ public class CreatorPanel : MonoBehaviour {
 
     [Header("Вход")]
     [Tooltip("PIN: первый вход задаёт его для игрока, дальше проверяется")]
-    public string pin = "1234";
+    public string pin = "";
     string _token = "";
     ZoneView _zone;
     bool _busy;

@@ -33,6 +33,7 @@ public class CreatureCard : MonoBehaviour
     private float _worldX, _worldY;
     private GameObject _marker;
     private string _lineage = "";
+    private Rect _cardRect;
 
     private GUIStyle _label, _title, _small;
     private Texture2D _bg;
@@ -94,6 +95,8 @@ public class CreatureCard : MonoBehaviour
         // panelWidth, and the right zone covers the rightmost 440 pixels above y 520.
         if (mouse.x < panelWidth && mouse.y > Screen.height - 680f) return true;
         if (mouse.x > Screen.width - 440f && mouse.y > Screen.height - 560f) return true;
+        // The open card itself, so its lineage button gets the click.
+        if (_open && _cardRect.Contains(new Vector2(mouse.x, Screen.height - mouse.y))) return true;
         return false;
     }
 
@@ -179,7 +182,8 @@ public class CreatureCard : MonoBehaviour
         {
             req.timeout = 8;
             yield return req.SendWebRequest();
-            if (req.result != UnityWebRequest.Result.Success) yield break;
+            // A reply for a creature picked before the current one is dropped.
+            if (req.result != UnityWebRequest.Result.Success || creatureId != _creatureId) yield break;
             var json = JsonValue.TryParse(req.downloadHandler.text);
             // On any failure, or when ok is missing or false, the lineage line stays empty and is
             // not drawn.
@@ -232,7 +236,8 @@ public class CreatureCard : MonoBehaviour
         // + 54 = 236, and y leaves 34 pixels under the panel.
         float height = 182 + Mathf.Max(1, ruleCount) * 18;
         float x = 12, y = Screen.height - height - 34;
-        GUI.DrawTexture(new Rect(x, y, 400, height), _bg);
+        _cardRect = new Rect(x, y, 400, height);
+        GUI.DrawTexture(_cardRect, _bg);
         GUILayout.BeginArea(new Rect(x + 10, y + 8, 380, height - 16));
         GUILayout.Label($"{spName} <size=11>· особь #{_id}</size>", _title);
         GUILayout.Label($"автор: {spAuthor} · вид №{_speciesIndex} · живых в мире: {alive}", _label);

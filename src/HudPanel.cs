@@ -136,13 +136,11 @@ public class HudPanel : MonoBehaviour
                 if (id >= 0 && _lastAlive.TryGetValue(id, out int prev) && prev > 0 && alive == 0)
                     Toast($"линия «{c["name"].AsString("без имени")}» вымерла");
                 if (id >= 0) _lastAlive[id] = alive;
-                if (alive > 0)
+                // At most 5 living lines are listed; the rest are still tracked above.
+                if (alive > 0 && _own.Count < 5)
                 {
                     _own.Add(string.Format(CultureInfo.InvariantCulture, "{0} · {1} жив. · +{2}/сут",
                         c["name"].AsString("линия"), alive, Fmt(c["income"].AsDouble(0))));
-                    // Stopping at 5 living lines also skips extinction tracking for the remaining
-                    // entries in this cycle.
-                    if (_own.Count >= 5) break;
                 }
             }
         });

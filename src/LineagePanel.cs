@@ -67,7 +67,8 @@ public class LineagePanel : MonoBehaviour
         // The old tree is dropped so it is not drawn under the new id's header.
         _root = null;
         _error = "";
-        // Only one Load runs at a time. While a request is in flight, no second one is started.
+        // Only one Load runs at a time. While a request is in flight, no second one is started:
+        // that one loads the new id when its reply comes.
         if (!_busy) StartCoroutine(Load());
     }
 
@@ -78,11 +79,14 @@ public class LineagePanel : MonoBehaviour
     IEnumerator Load()
     {
         _busy = true;
-        string url = $"{baseUrl}/creature/tree?id={_id}&depth={depth}";
+        int id = _id;
+        string url = $"{baseUrl}/creature/tree?id={id}&depth={depth}";
         using (var req = UnityWebRequest.Get(url))
         {
             req.timeout = 8;
             yield return req.SendWebRequest();
+            // Open changed the id meanwhile: this reply is dropped and the new id is loaded.
+            if (id != _id) { _busy = false; StartCoroutine(Load()); yield break; }
             // When no response arrives, the shown code is 0. A refusal still carries the server's
             // error in its body, so it is read below.
             if (req.result != UnityWebRequest.Result.Success && req.result != UnityWebRequest.Result.ProtocolError) _error = $"нет связи: {req.responseCode}";

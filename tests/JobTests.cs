@@ -23,6 +23,9 @@ public class JobTests
     public void Sign_in_sets_the_PIN_first_and_refuses_a_wrong_one_later()
     {
         using var game = new Game();
+        // The PIN field starts empty, so no known PIN is set for a first sign-in.
+        Do("click Войти");
+        See("вход не удался");
         Do("set 5 4321", "click Войти");
         See("вход выполнен");
         Player.Reset();
@@ -117,7 +120,8 @@ public class JobTests
         Assert.Contains("1. если хищник_рядом → бежать · приоритет 5", Player.Shown);
         See("поколение 1 · исходная линия");
         Assert.Contains("picked @ ", Player.Shown);
-        Do("mouse 100 900");
+        // Clicks over the constructor and over the card itself keep the card.
+        Do("mouse 100 900", "mouse 100 100");
         Assert.Contains($"особь #{id}", Player.Shown);
         Do("key Escape");
         Assert.DoesNotContain("особь #", Player.Shown);
@@ -160,8 +164,14 @@ public class JobTests
         Assert.DoesNotContain("Родословная", Player.Shown);
         Do("key L");
         See("Родословная #1");
-        UnityEngine.Object.FindObjectOfType<LineagePanel>().Open(999);
+        var panel = UnityEngine.Object.FindObjectOfType<LineagePanel>();
+        panel.Open(999);
         See("творение #999 не найдено");
+        // A second creature opened while the first one loads is the one shown.
+        panel.Open(child);
+        panel.Open(1);
+        See("Дерево потомков");
+        Assert.Contains("▾ #1 существо", Player.Shown);
     }
 
     [Fact]
