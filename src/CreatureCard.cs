@@ -74,7 +74,7 @@ public class CreatureCard : MonoBehaviour
                 // The id is read from the cache straight away, so when the species was not cached
                 // yet it stays 0 for this pick: no lineage fetch and no lineage button until the
                 // species list arrives and the creature is clicked again.
-                _creatureId = _species.TryGetValue(_speciesIndex, out var v) ? (int)v["creature"].AsInt(0) : 0;
+                _creatureId = _species.TryGetValue(_speciesIndex, out var v) ? v["creature"].AsInt(0) : 0;
                 if (_creatureId > 0) StartCoroutine(FetchLineage(_creatureId));
                 var panel = GetComponent<LineagePanel>();
                 if (panel != null) panel.Remember(_creatureId);
@@ -167,7 +167,7 @@ public class CreatureCard : MonoBehaviour
                 foreach (var item in json["species"].Items)
                 {
                     // Entries without an index read as -1 and are skipped.
-                    int index = (int)item["index"].AsInt(-1);
+                    int index = item["index"].AsInt(-1);
                     if (index >= 0) _species[index] = item;
                 }
             }
@@ -188,9 +188,9 @@ public class CreatureCard : MonoBehaviour
             // On any failure, or when ok is missing or false, the lineage line stays empty and is
             // not drawn.
             if (json == null || !json["ok"].AsBool(false)) yield break;
-            int gen = (int)json["generation"].AsInt(0);
-            int parent = (int)json["parent"].AsInt(0);
-            int kids = (int)json["childrenCount"].AsInt(0);
+            int gen = json["generation"].AsInt(0);
+            int parent = json["parent"].AsInt(0);
+            int kids = json["childrenCount"].AsInt(0);
             string line = $"поколение {gen}";
             if (parent > 0)
             {

@@ -97,11 +97,11 @@ public class HudPanel : MonoBehaviour
             if (json == null) return;
             // Each field falls back to its last value, so a missing key keeps the previous
             // reading.
-            _balance = (int)json["balance"].AsInt(_balance);
+            _balance = json["balance"].AsInt(_balance);
             _income = json["incomePerDay"].AsDouble(_income);
-            _biomass = (int)json["biomass"].AsInt(_biomass);
+            _biomass = json["biomass"].AsInt(_biomass);
             // The limit falls back to 150 while no value has been set.
-            _limit = (int)json["biomassLimit"].AsInt(_limit == 0 ? 150 : _limit);
+            _limit = json["biomassLimit"].AsInt(_limit == 0 ? 150 : _limit);
             string name = json["name"].AsString("");
             _who = name.Length > 0 ? $"демиург {player} · {name}" : $"демиург {player}";
         });
@@ -109,28 +109,28 @@ public class HudPanel : MonoBehaviour
         {
             var json = JsonValue.TryParse(body);
             if (json == null) return;
-            _worldAgents = (int)json["agents"].AsInt(_worldAgents);
+            _worldAgents = json["agents"].AsInt(_worldAgents);
             _grass = json["grass"].AsDouble(_grass);
             _roots = json["roots"].AsDouble(_roots);
             _season = json["season"].AsString(_season);
-            _day = (int)json["dayOfYear"].AsInt(_day);
+            _day = json["dayOfYear"].AsInt(_day);
         });
         yield return Get($"{baseUrl}/digest?player={player}&days=7", body =>
         {
             var json = JsonValue.TryParse(body);
             if (json == null) return;
             // Unlike the summaries, the digest counters reset to 0 when a key is missing.
-            _born = (int)json["born"].AsInt(0);
-            _grow = (int)json["grow"].AsInt(0);
-            _loss = (int)json["loss"].AsInt(0);
-            _extinct = (int)json["extinct"].AsInt(0);
-            _aliveLive = (int)json["alive"].AsInt(0);
+            _born = json["born"].AsInt(0);
+            _grow = json["grow"].AsInt(0);
+            _loss = json["loss"].AsInt(0);
+            _extinct = json["extinct"].AsInt(0);
+            _aliveLive = json["alive"].AsInt(0);
             _summary = json["summary"].AsString("");
             _own.Clear();
             foreach (var c in json["creatures"].Items)
             {
-                int id = (int)c["id"].AsInt(-1);
-                int alive = (int)c["alive"].AsInt(0);
+                int id = c["id"].AsInt(-1);
+                int alive = c["alive"].AsInt(0);
                 // An extinction toast needs an earlier reading above zero. The first time a line
                 // is seen it is only recorded, and entries without an id are never tracked.
                 if (id >= 0 && _lastAlive.TryGetValue(id, out int prev) && prev > 0 && alive == 0)
@@ -177,9 +177,9 @@ public class HudPanel : MonoBehaviour
             foreach (var deal in json["deals"].Items)
             {
                 if (deal["status"].AsString("") != "sold") continue;
-                int id = (int)deal["id"].AsInt(0);
-                int seller = (int)deal["seller"].AsInt(0);
-                int buyer = (int)deal["buyer"].AsInt(0);
+                int id = deal["id"].AsInt(0);
+                int seller = deal["seller"].AsInt(0);
+                int buyer = deal["buyer"].AsInt(0);
                 // Only sold deals where this player is the seller or the buyer count.
                 if (seller != player && buyer != player) continue;
                 // Add returns false for an id already seen. On the first successful pass the set
