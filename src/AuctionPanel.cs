@@ -38,7 +38,7 @@ public class AuctionPanel : MonoBehaviour
     readonly List<Mine> _mine = new List<Mine>();
     readonly Dictionary<int, string> _bidText = new Dictionary<int, string>();
 
-    string _price = "5", _buyout = "15", _days = "5", _status = "", _days0 = "";
+    string _price = "5", _buyout = "15", _days = "5", _status = "", _day = "";
     int _mineIndex;
     float _timer;
     bool _busy;
@@ -93,7 +93,7 @@ public class AuctionPanel : MonoBehaviour
             var root = Game7.Client.JsonValue.TryParse(body);
             if (root == null)
                 return;
-            _days0 = root["day"].AsInt().ToString(CultureInfo.InvariantCulture);
+            _day = root["day"].AsInt().ToString(CultureInfo.InvariantCulture);
             _lots.Clear();
             foreach (var item in root["lots"].Items)
             {
@@ -250,22 +250,22 @@ public class AuctionPanel : MonoBehaviour
             _small.normal.textColor = new Color(0.72f, 0.76f, 0.80f);
         }
 
-        var lots = 8;
+        var maxLots = 8;
         // One 22-pixel row per shown lot, with at least one row for the empty notice. For example,
         // 8 lots give 250 + 8 × 22 = 426.
-        var height = 250f + Mathf.Max(1, Mathf.Min(_lots.Count, lots)) * 22f;
+        var height = 250f + Mathf.Max(1, Mathf.Min(_lots.Count, maxLots)) * 22f;
         // The panel is 560 wide, pinned 12 pixels from the right edge and 40 pixels above the
         // bottom.
         var x = Screen.width - 560f - 12f;
         var y = Screen.height - height - 40f;
         GUI.DrawTexture(new Rect(x, y, 560f, height), _bg);
         GUILayout.BeginArea(new Rect(x + 10f, y + 8f, 540f, height - 16f));
-        GUILayout.Label($"<b>Аукцион геномов</b> · день {_days0} · игрок {player}", _title);
+        GUILayout.Label($"<b>Аукцион геномов</b> · день {_day} · игрок {player}", _title);
 
         if (_lots.Count == 0)
             GUILayout.Label("лотов нет — выставь своё творение", _small);
 
-        for (var i = 0; i < _lots.Count && i < lots; i++)
+        for (var i = 0; i < _lots.Count && i < maxLots; i++)
         {
             var lot = _lots[i];
             var open = lot.Status == "open";

@@ -32,7 +32,7 @@ public class CreatorPanel : MonoBehaviour {
     static readonly string[] Actions = { "есть", "бежать", "затаиться", "бродить", "мигрировать", "собираться" };
 
     // Готовые наборы: название с примерной оценкой и состав блоков.
-    static readonly (string, string)[] Presets = {
+    static readonly (string Name, string Blocks)[] Presets = {
         ("Жук-новичок · S≈3 · 5 э",
          "{\"id\":\"bone_light\",\"count\":1},{\"id\":\"muscle\",\"count\":2},{\"id\":\"stomach_herb\",\"count\":1},{\"id\":\"eyes_simple\",\"count\":1},{\"id\":\"brain\",\"count\":1,\"level\":2}"),
         ("Степняк · S≈6.5 · 8 э",
@@ -71,7 +71,7 @@ public class CreatorPanel : MonoBehaviour {
 
         GUILayout.Space(4);
         for (int i = 0; i < Presets.Length; i++)
-            if (GUILayout.Toggle(_preset == i, " " + Presets[i].Item1, GUI.skin.button))
+            if (GUILayout.Toggle(_preset == i, " " + Presets[i].Name, GUI.skin.button))
                 _preset = i;
 
         GUILayout.Space(6);
@@ -153,7 +153,7 @@ public class CreatorPanel : MonoBehaviour {
         var sb = new StringBuilder();
         // The preset's block list is pasted as-is between the brackets, so each preset string must
         // be valid JSON objects separated by commas.
-        sb.Append("{\"name\":\"существо\",\"blocks\":[").Append(Presets[_preset].Item2).Append("],");
+        sb.Append("{\"name\":\"существо\",\"blocks\":[").Append(Presets[_preset].Blocks).Append("],");
         sb.Append("\"character\":{");
         sb.Append("\"трусость\":" + Inv(_timidity) + ",\"любопытство\":" + Inv(_curiosity) + ",");
         sb.Append("\"агрессия\":" + Inv(_aggression) + ",\"социальность\":" + Inv(_sociality));

@@ -26,7 +26,7 @@ public class CreatureCard : MonoBehaviour
     /// <summary>Выбранное существо: вид, имя автора и характер подпишем локально — в per-instance карточке их нет.</summary>
     private bool _open;
     private int _creatureId;
-    private int _id;
+    private int _agentId;
     private int _speciesIndex = -1;
     private float _energy;
     private short _ageTenths;
@@ -64,7 +64,7 @@ public class CreatureCard : MonoBehaviour
         {
             if (zone != null && zone.TryPickAgent(Input.mousePosition, out var pick))
             {
-                _id = pick.Id; _speciesIndex = pick.Species;
+                _agentId = pick.Id; _speciesIndex = pick.Species;
                 _energy = pick.Energy; _ageTenths = pick.AgeTenths;
                 _worldX = pick.X; _worldY = pick.Y;
                 // The lineage line is cleared so the previous creature's ancestry is not shown
@@ -239,7 +239,7 @@ public class CreatureCard : MonoBehaviour
         _cardRect = new Rect(x, y, 400, height);
         GUI.DrawTexture(_cardRect, _bg);
         GUILayout.BeginArea(new Rect(x + 10, y + 8, 380, height - 16));
-        GUILayout.Label($"{spName} <size=11>· особь #{_id}</size>", _title);
+        GUILayout.Label($"{spName} <size=11>· особь #{_agentId}</size>", _title);
         GUILayout.Label($"автор: {spAuthor} · вид №{_speciesIndex} · живых в мире: {alive}", _label);
         GUILayout.Label($"размер S {Fmt(size)} · метаболизм {Fmt(metab)}/сут · {KindRu(kind)}"
                         + (niche.Length > 0 ? " · ниша: " + niche : ""), _label);

@@ -36,7 +36,7 @@ public class HudPanel : MonoBehaviour
     private string _season = "", _summary = "";
     private int _worldAgents;
     private double _grass, _roots;
-    private int _born, _grow, _loss, _extinct, _aliveLive;
+    private int _born, _grow, _loss, _extinct, _ownAlive;
     private readonly List<string> _lines = new List<string>();
     private readonly List<Color> _colors = new List<Color>();
     private readonly List<string> _own = new List<string>();
@@ -124,7 +124,7 @@ public class HudPanel : MonoBehaviour
             _grow = json["grow"].AsInt(0);
             _loss = json["loss"].AsInt(0);
             _extinct = json["extinct"].AsInt(0);
-            _aliveLive = json["alive"].AsInt(0);
+            _ownAlive = json["alive"].AsInt(0);
             _summary = json["summary"].AsString("");
             _own.Clear();
             foreach (var c in json["creatures"].Items)
@@ -246,7 +246,7 @@ public class HudPanel : MonoBehaviour
         GUILayout.Label($"<b>{_balance}</b> эссенции · доход <b>{Fmt(_income)}</b>/сут · биомасса {biom}", _label);
         string near = zone != null ? zone.NearCount.ToString(CultureInfo.InvariantCulture) : "—";
         GUILayout.Label($"мир: {_worldAgents} существ · рядом {near} · трава {Fmt(_grass)} · корни {Fmt(_roots)}", _label);
-        GUILayout.Label($"день {_day} · {_season} · твои живые: {_aliveLive}", _label);
+        GUILayout.Label($"день {_day} · {_season} · твои живые: {_ownAlive}", _label);
         GUILayout.Label($"за 7 сут.: потомство {_born} · рост {_grow} · потери {_loss} · вымирания {_extinct}", _label);
         GUILayout.Space(4);
         GUILayout.Label("Твои линии", _title);
