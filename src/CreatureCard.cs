@@ -133,8 +133,7 @@ public class CreatureCard : MonoBehaviour
         // Cell coordinates map to world units by scale and a -100 offset. For example, cell 1500
         // at scale 0.1 gives 50. The disc floats at 1.6 agent sizes; with the defaults of size 1.4
         // that is a height of 2.24.
-        var pos = new Vector3(_worldX * scale - 100f, size * 1.6f, _worldY * scale - 100f);
-        _marker.transform.position = pos;
+        _marker.transform.position = new Vector3(_worldX * scale - 100f, size * 1.6f, _worldY * scale - 100f);
         // The cylinder primitive is 1 unit wide and 2 high at scale 1. So this gives a disc 1.6
         // agent sizes across and 0.08 thick.
         _marker.transform.localScale = new Vector3(size * 1.6f, 0.04f, size * 1.6f);

@@ -242,8 +242,7 @@ public class HudPanel : MonoBehaviour
         GUILayout.FlexibleSpace();
         if (GUILayout.Button("Выход", GUILayout.Width(76), GUILayout.Height(21))) Quit();
         GUILayout.EndHorizontal();
-        string biom = $"{_biomass}/{_limit}";
-        GUILayout.Label($"<b>{_balance}</b> эссенции · доход <b>{Fmt(_income)}</b>/сут · биомасса {biom}", _label);
+        GUILayout.Label($"<b>{_balance}</b> эссенции · доход <b>{Fmt(_income)}</b>/сут · биомасса {_biomass}/{_limit}", _label);
         string near = zone != null ? zone.NearCount.ToString(CultureInfo.InvariantCulture) : "—";
         GUILayout.Label($"мир: {_worldAgents} существ · рядом {near} · трава {Fmt(_grass)} · корни {Fmt(_roots)}", _label);
         GUILayout.Label($"день {_day} · {_season} · твои живые: {_ownAlive}", _label);

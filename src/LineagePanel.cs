@@ -168,10 +168,7 @@ public class LineagePanel : MonoBehaviour
         {
             GUILayout.Label("Предки", _title);
             for (int i = 0; i < _ancestors.Count; i++)
-            {
-                int aid = _ancestorIds[i];
-                if (GUILayout.Button(_ancestors[i], _label)) Open(aid);
-            }
+                if (GUILayout.Button(_ancestors[i], _label)) Open(_ancestorIds[i]);
             GUILayout.Space(8);
         }
         if (_root != null)
